@@ -24,8 +24,10 @@ namespace BeltaTix
             {
                 comCooke = new SerialPort(ComPortName, 9600);
                 comCooke.ReadTimeout = 500;
+                comCooke.ErrorReceived += comCooke_ErrorReceived;
                 comCooke.Open();
                 bConnectionEstablished = comCooke.IsOpen;
+                FlashUpdate.port = comCooke;
             }
             catch
             {
@@ -80,7 +82,7 @@ namespace BeltaTix
             LensDataSet.NDataset.CompleteCommand = lReceivedData.TrimEnd(new char[] { '\n', '\r', '\0' });  // trimentary char = '\n', '\r', '\0'
             // The N fields below are read at fixed offsets up to index 64, so anything shorter is
             // treated as a lost connection.
-            if (lReceivedData.Length >= 64)
+            if (lReceivedData.Length >= 65)
             {
                 // Each field starts one character after a single-letter tag; for example 'S' at
                 // index 1 is followed by a 9-character serial number at 2.
@@ -152,9 +154,7 @@ namespace BeltaTix
             if (lReceivedData.Length >= 32)
             {
                 LensDataSet.K4Dataset.CompleteCommand = lReceivedData.TrimEnd(new char[] { '\n', '\r', '\0' });
-                // TrimStart removes every leading 'K' or '4', not just the two-character prefix,
-                // so a name that itself starts with one of them loses it.
-                LensDataSet.K4Dataset.NameOfLensType = LensDataSet.K4Dataset.CompleteCommand.TrimStart(new char[] { 'K', '4' });
+                LensDataSet.K4Dataset.NameOfLensType = LensDataSet.K4Dataset.CompleteCommand.Substring(2);
 
                 if (LensDataSet.K4Dataset.CompleteCommand[0] == 'K' && LensDataSet.K4Dataset.CompleteCommand[1] == '4')
                 {

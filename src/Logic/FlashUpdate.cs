@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace BeltaTix.Logic
 {
-    class FlashUpdate
+    public class FlashUpdate
     {
         public static SerialPort port;
         
