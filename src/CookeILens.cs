@@ -31,11 +31,11 @@ namespace BeltaTix
             }
             catch
             {
-                if (comCooke.IsOpen == true)
+                if (comCooke?.IsOpen == true)
                 {
                     comCooke.Close();
                 }
-                comCooke.Dispose();
+                comCooke?.Dispose();
             }	
  	        
         }
@@ -183,11 +183,11 @@ namespace BeltaTix
         {
             try
             {
-                comCooke.Close();
+                comCooke?.Close();
             }
             finally
             {
-                comCooke.Dispose();
+                comCooke?.Dispose();
             }
         }
     }

@@ -82,7 +82,7 @@ namespace BeltaTix.Logic
                 var addressString = currentAddress.ToString().PadLeft(6, '0');
                 var sendingString = "!ReadSPIFlashMAIN," + addressString + "," + currentSize;
 
-                var readBlock = sendRequestAndReceiveResponse(Encoding.ASCII.GetBytes(sendingString));
+                var readBlock = sendRequestAndReceiveResponse(Encoding.ASCII.GetBytes(sendingString), currentSize);
                 // A chunk of any other length aborts the whole read without returning partial
                 // data.
                 if (readBlock.Length != currentSize) throw new Exception();
@@ -201,11 +201,11 @@ namespace BeltaTix.Logic
         /// Bytes already buffered are discarded so that an earlier reply cannot be mistaken for
         /// this one.
         /// </summary>
-        private static byte[] sendRequestAndReceiveResponse(byte[] request)
+        private static byte[] sendRequestAndReceiveResponse(byte[] request, int payloadSize = 0)
         {
             port.DiscardInBuffer();
             writeData(request);
-            return readData();
+            return readData(payloadSize);
         }
 
         //
@@ -222,7 +222,7 @@ namespace BeltaTix.Logic
             port.Write(extendedData, 0, extendedData.Length);
         }
 
-        private static byte[] readData()
+        private static byte[] readData(int payloadSize)
         {
             var response = new List<byte>();
 
@@ -234,9 +234,10 @@ namespace BeltaTix.Logic
                 var readByte = (byte)port.ReadByte();
                 response.Add(readByte);
                 
-                // A reply ends only with LF followed by CR, in that order; CR LF does not end it.
+                // A reply ends only with LF followed by CR, in that order, after at least the expected
+                // payload; CR LF does not end it.
                 var containsCrLf = (readByte == 0xD && response.Count >= 2 && response[response.Count - 2] == 0xA);
-                isResponseCompleted = containsCrLf;
+                isResponseCompleted = containsCrLf && response.Count >= payloadSize + 2;
 
             } while (!isResponseCompleted);
             // The two terminator bytes are stripped, so callers get only the payload.

@@ -44,6 +44,10 @@ namespace BeltaTix.Tests
             n = lens.SendCommand_N("X");
             Assert.Equal(1, lost);
             Assert.Equal("X?", n.CompleteCommand);
+
+            // A 64-character reply is one character short of the firmware version.
+            lens.SendCommand_N(new string('N', 62));
+            Assert.Equal(2, lost);
         }
 
         [Fact]

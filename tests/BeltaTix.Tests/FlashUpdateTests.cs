@@ -33,6 +33,10 @@ namespace BeltaTix.Tests
             Assert.Equal(data, FlashUpdate.readFlashData(8192, data.Length, readProgress.Add));
             Assert.Equal(1.0f, writeProgress.Last());
             Assert.Equal(1.0f, readProgress.Last());
+
+            // A LF CR pair inside the data does not end a chunk's reply.
+            FlashUpdate.writeFlashData(8704, new byte[] { 0xA, 0xD, 1 });
+            Assert.Equal(new byte[] { 0xA, 0xD, 1 }, FlashUpdate.readFlashData(8704, 3));
         }
 
         [Fact]
