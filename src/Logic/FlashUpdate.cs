@@ -126,8 +126,7 @@ namespace BeltaTix.Logic
                 var possibleString = "!WriteSPIFlashMAIN," + addressString + "," + sizeString + ",";
 
                 var resultingData = new List<byte>();
-                // The raw bytes follow the ASCII header directly, so a 0x0A 0x0D pair inside the
-                // data could end the reply read early.
+                // The raw bytes follow the ASCII header directly.
                 resultingData.AddRange(Encoding.ASCII.GetBytes(possibleString));
                 resultingData.AddRange(writingData);
 
