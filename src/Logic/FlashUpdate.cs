@@ -123,11 +123,11 @@ namespace BeltaTix.Logic
                 // Here the size is zero-padded to three digits, while the read command sends it
                 // unpadded.
                 var sizeString = currentSize.ToString().PadLeft(3, '0');
-                var possibleString = "!WriteSPIFlashMAIN," + addressString + "," + sizeString + ",";
+                var headerString = "!WriteSPIFlashMAIN," + addressString + "," + sizeString + ",";
 
                 var resultingData = new List<byte>();
                 // The raw bytes follow the ASCII header directly.
-                resultingData.AddRange(Encoding.ASCII.GetBytes(possibleString));
+                resultingData.AddRange(Encoding.ASCII.GetBytes(headerString));
                 resultingData.AddRange(writingData);
 
                 var receivedData = sendRequestAndReceiveResponse(resultingData.ToArray());
@@ -235,8 +235,8 @@ namespace BeltaTix.Logic
                 
                 // A reply ends only with LF followed by CR, in that order, after at least the expected
                 // payload; CR LF does not end it.
-                var containsCrLf = (readByte == 0xD && response.Count >= 2 && response[response.Count - 2] == 0xA);
-                isResponseCompleted = containsCrLf && response.Count >= payloadSize + 2;
+                var endsWithLfCr = (readByte == 0xD && response.Count >= 2 && response[response.Count - 2] == 0xA);
+                isResponseCompleted = endsWithLfCr && response.Count >= payloadSize + 2;
 
             } while (!isResponseCompleted);
             // The two terminator bytes are stripped, so callers get only the payload.
