@@ -51,12 +51,8 @@ namespace BeltaTix.Logic
         /// </summary>
         private static string backupFilePath()
         {
-            var parent = Directory.GetParent(Application.LocalUserAppDataPath);
-            string dir = parent.ToString();
-            string name = "backup.bin";            
-            string result = Path.Combine(dir, name);
-
-            return (result);
+            string dir = Directory.GetParent(Application.LocalUserAppDataPath).ToString();
+            return Path.Combine(dir, "backup.bin");
         }
 
         //
@@ -91,7 +87,7 @@ namespace BeltaTix.Logic
 
                 // Progress runs from 0 to 1 over the bytes read so far; with a size of zero this
                 // divides by zero and yields NaN.
-                var progress = (float)(counter * step + currentSize) / (float)size;              
+                var progress = (float)(offset + currentSize) / size;
                 if (progressNotification != null) progressNotification(progress);
 
             }
@@ -133,7 +129,7 @@ namespace BeltaTix.Logic
                 var receivedData = sendRequestAndReceiveResponse(resultingData.ToArray());
                 if (Encoding.ASCII.GetString(receivedData) != "PASS") throw new Exception();
 
-                var progress = (float)(counter * step + currentSize) / (float)data.Length;
+                var progress = (float)(offset + currentSize) / data.Length;
                 if (progressNotification != null) progressNotification(progress);
             }
             
