@@ -79,7 +79,7 @@ namespace BeltaTix
 
             // The trimmed reply is stored even when it is too short to parse, so callers can still
             // see what came back.
-            LensDataSet.NDataset.CompleteCommand = lReceivedData.TrimEnd(new char[] { '\n', '\r', '\0' });  // trimentary char = '\n', '\r', '\0'
+            LensDataSet.NDataset.CompleteCommand = lReceivedData.TrimEnd(new char[] { '\n', '\r', '\0' });
             // The N fields below are read at fixed offsets up to index 64, so anything shorter is
             // treated as a lost connection.
             if (lReceivedData.Length >= 65)

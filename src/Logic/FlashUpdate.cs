@@ -85,8 +85,7 @@ namespace BeltaTix.Logic
 
                 data.AddRange(readBlock);
 
-                // Progress runs from 0 to 1 over the bytes read so far; with a size of zero this
-                // divides by zero and yields NaN.
+                // Progress runs from 0 to 1 over the bytes read so far.
                 var progress = (float)(offset + currentSize) / size;
                 if (progressNotification != null) progressNotification(progress);
 
